@@ -1,0 +1,9 @@
+namespace BatterySimulatorController.ViewModel
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    class Deneme
+    {
+    }
+}
