@@ -130,7 +130,7 @@ public static class ExtensionMethod
     /// Inverse of ConvertByteToBoolArray: index 0 maps to bit 7. Longer arrays are ORed eight at a
     /// time into one byte.
     /// </summary>
-    internal static byte BoolArrayToByte(bool[] boolArray)
+    internal static byte BoolArrayToByte(this bool[] boolArray)
     {  
         if (boolArray.Length % 8 != 0)
         {
@@ -169,7 +169,7 @@ public static class ExtensionMethod
     /// Matches on a substring of the display text; anything unrecognised, including an empty
     /// string, yields 1000.
     /// </summary>
-    public static int FindBaudRateValue(string selectedBaudRateValue)
+    public static int FindBaudRateValue(this string selectedBaudRateValue)
     {
         try
         {
