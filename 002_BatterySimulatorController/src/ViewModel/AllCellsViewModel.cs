@@ -1,5 +1,4 @@
 using BatterySimulator.Communication;
-using BatterySimulator.Communication.Frames.SimCtrl.Info;
 using CommunityToolkit.Mvvm.Input;
 using System.Windows.Input;
 

@@ -1,6 +1,5 @@
 using BatterySimulatorController.Model;
 using BatterySimulator.Communication;
-using BatterySimulator.Communication.Frames.SimInfo.Info;
 using CommunityToolkit.Mvvm.Input;
 
 namespace BatterySimulatorController.ViewModel

@@ -1,5 +1,4 @@
 using BatterySimulator.Communication;
-using BatterySimulatorController.Frames;
 using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Windows;
