@@ -308,12 +308,10 @@ namespace BatterySimulatorController.ViewModel
                 }
                 else
                 {
-                    // Setting the selection starts the connection on a worker thread. The check
-                    // below therefore reads IsSuccessfulConnection as it stands before that
-                    // attempt completes.
+                    // Setting the selection starts the connection on a worker thread, so the
+                    // device is listed first, as AddCanDevice does.
+                    BatterySimulatorDevices.Add(batterySimulatorDevice);
                     SelectedBatterySimulatorDevice = batterySimulatorDevice;
-                    if (IsSuccessfulConnection)
-                        BatterySimulatorDevices.Add(batterySimulatorDevice);
                 }
             }
             catch (Exception e)
