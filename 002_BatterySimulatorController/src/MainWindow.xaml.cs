@@ -1,6 +1,8 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
+using BatterySimulatorController.ViewModel;
 
 namespace BatterySimulatorController
 {
@@ -68,6 +70,11 @@ namespace BatterySimulatorController
                 RestoreButton.Visibility = Visibility.Collapsed;
                 MaximizeButton.Visibility = Visibility.Visible;
             }
+        }
+
+        private void MainWindow_OnClosing(object sender, CancelEventArgs e)
+        {
+            (DataContext as MainWindowViewModel)?.CloseWindowCommand.Execute(null);
         }
 
         #endregion

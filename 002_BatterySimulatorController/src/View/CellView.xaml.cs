@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using BatterySimulatorController.ViewModel;
 
 namespace BatterySimulatorController.View
 {
@@ -42,6 +44,21 @@ namespace BatterySimulatorController.View
             {
                 e.Handled = true; // Prevent the input
             }
+        }
+
+        private void VoltageBox_OnLostFocus(object sender, RoutedEventArgs e)
+        {
+            (DataContext as CellViewModel)?.VoltageLostFocusCommand.Execute(null);
+        }
+
+        private void SinkCurrentBox_OnLostFocus(object sender, RoutedEventArgs e)
+        {
+            (DataContext as CellViewModel)?.CurrentSinkLostFocusCommand.Execute(null);
+        }
+
+        private void SourceCurrentBox_OnLostFocus(object sender, RoutedEventArgs e)
+        {
+            (DataContext as CellViewModel)?.CurrentSourceLostFocusCommand.Execute(null);
         }
     }
 }

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using BatterySimulatorController.ViewModel;
 
 namespace BatterySimulatorController.View
 {
@@ -8,11 +10,16 @@ namespace BatterySimulatorController.View
     public partial class DacOutputView : UserControl
     {
         /// <summary>
-        /// Code-behind only loads the XAML; behaviour comes from bindings.
+        /// Loads the XAML; behaviour comes from bindings and the LostFocus handler below.
         /// </summary>
         public DacOutputView()
         {
             InitializeComponent();
+        }
+
+        private void OutputVoltageBox_OnLostFocus(object sender, RoutedEventArgs e)
+        {
+            (DataContext as DacOutputViewModel)?.DacOutputVoltageLostFocusCommand.Execute(null);
         }
     }
 }
