@@ -1,6 +1,7 @@
 // Stand-in for the battery simulator box itself (a device, not rebuilt): it holds a plain state of
 // the box and answers from it, over Ethernet (TCP command port, UDP replies to the reporting port)
-// and over the CAN stand-in adapter's loopback bus, as shared/GUIDE.md describes.
+// and over the CAN stand-in adapter's loopback bus, and serves firmware updates
+// (FirmwareUpdateService.cs), as shared/GUIDE.md describes.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -9,7 +10,7 @@ using System.Threading;
 
 namespace BatterySimulatorBox
 {
-    public sealed class SimulatorBox : IDisposable
+    public sealed partial class SimulatorBox : IDisposable
     {
         private const int CellCount = 12;
 
@@ -26,15 +27,17 @@ namespace BatterySimulatorBox
         private readonly TcpListener commandListener;
         private readonly UdpClient reportingClient = new UdpClient();
         private readonly UdpClient canBus;
+        private readonly UdpClient firmwareClient;
         private readonly List<TcpClient> commandClients = new List<TcpClient>();
         private volatile bool isDisposed;
 
-        public SimulatorBox(int boxId = 0, int commandPort = 12345, int reportingPort = 54321, int canPort = 54400)
+        public SimulatorBox(int boxId = 0, int commandPort = 12345, int reportingPort = 54321, int canPort = 54400, int firmwarePort = 54312)
         {
             BoxId = (uint)boxId;
             CommandPort = commandPort;
             ReportingPort = reportingPort;
             CanPort = canPort;
+            FirmwarePort = firmwarePort;
 
             configuration1[0] = 1;
             configuration1[1] = (byte)boxId;
@@ -46,8 +49,10 @@ namespace BatterySimulatorBox
             commandListener = new TcpListener(IPAddress.Any, commandPort);
             commandListener.Start();
             canBus = new UdpClient(new IPEndPoint(IPAddress.Loopback, canPort));
+            firmwareClient = new UdpClient(firmwarePort);
             StartThread(AcceptCommandConnections);
             StartThread(ServeCanBus);
+            StartThread(ServeFirmwareUpdates);
         }
 
         public uint BoxId { get; }
@@ -248,6 +253,7 @@ namespace BatterySimulatorBox
             lock (commandClients)
                 commandClients.ForEach(client => client.Close());
             canBus.Dispose();
+            firmwareClient.Dispose();
             reportingClient.Dispose();
         }
     }

@@ -36,7 +36,7 @@ namespace BatterySimulator.Tests
 
         private async Task<Frames> ConnectOverEthernet()
         {
-            box = new SimulatorBox(0, commandPort, reportingPort, 0);
+            box = new SimulatorBox(0, commandPort, reportingPort, 0, 0);
             Assert.True(await communicationHandler.InitializeSelectedCommunicator(true, 0, 0, BoxAddress, commandPort, reportingPort));
             return communicationHandler.Frames;
         }
@@ -145,7 +145,7 @@ namespace BatterySimulator.Tests
         [Fact]
         public async Task ConfigurationWrittenIsReadBackFieldByField()
         {
-            box = new SimulatorBox(0, commandPort, reportingPort, 0);
+            box = new SimulatorBox(0, commandPort, reportingPort, 0, 0);
             var configurationHandler = new ConfigurationHandler();
             Assert.True(await configurationHandler.InitializeEthernetCommunicator(BoxAddress, commandPort, reportingPort));
             var written = new ConfigurationSettings
@@ -171,7 +171,7 @@ namespace BatterySimulator.Tests
         [Fact]
         public async Task CanAdapterListedAndCellSetAndReadBackOnBoxTwo()
         {
-            box = new SimulatorBox(2, commandPort, reportingPort, CanBusPort);
+            box = new SimulatorBox(2, commandPort, reportingPort, CanBusPort, 0);
 
             Assert.Single(communicationHandler.GetDevices());
             Assert.True(await communicationHandler.InitializeSelectedCommunicator(false, 500, 2, "", 0, 0));
