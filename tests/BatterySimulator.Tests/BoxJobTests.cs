@@ -202,5 +202,15 @@ namespace BatterySimulator.Tests
             Assert.Equal(new byte[] { 0x01, 0x02, 0x01, 0, 0, 0, 0, 0 }, box.LastFrame(0x400));
             Assert.Equal(new byte[] { 0, 0x39, 0x30, 0, 0, 0, 0, 0 }, box.LastFrame(0x0A0));
         }
+
+        [Fact]
+        public async Task CommandAndQueryAfterTheSocketClosedDoNotThrow()
+        {
+            Frames frames = await ConnectOverEthernet();
+            communicationHandler.CloseSocket();
+
+            frames.SetDIO_1_8(new bool[8], new bool[8]);
+            Assert.Equal(new float[4], frames.GetVoltageCell_1_4(token));
+        }
     }
 }

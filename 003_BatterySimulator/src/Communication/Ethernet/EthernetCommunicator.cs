@@ -76,9 +76,10 @@ namespace BatterySimulator.Communication.Ethernet
         }
 
         /// <summary>
-        /// The frame is written before this returns, one frame at a time.
+        /// The frame is written before this returns, one frame at a time. A failed write ends in
+        /// the returned Task and is not thrown to the caller.
         /// </summary>
-        public Task SendCommand(uint arbitrationId, byte[] data)
+        public async Task SendCommand(uint arbitrationId, byte[] data)
         {
             byte[] frame = new byte[12];
             BitConverter.GetBytes(arbitrationId).CopyTo(frame, 0);
@@ -87,7 +88,6 @@ namespace BatterySimulator.Communication.Ethernet
             {
                 commandClient.GetStream().Write(frame, 0, frame.Length);
             }
-            return Task.CompletedTask;
         }
 
         public Task SendQuery(uint arbitrationId)
