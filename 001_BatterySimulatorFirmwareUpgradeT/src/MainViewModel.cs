@@ -137,11 +137,12 @@ namespace BatterySimulatorFirmwareUpgradeTool
         }
 
         /// <summary>
-        /// A fresh connection is created on every Connect, replacing any earlier one; the listener
-        /// thread is background so it will not keep the process alive.
+        /// A fresh connection is created on every Connect, replacing and closing any earlier one;
+        /// the listener thread is background so it will not keep the process alive.
         /// </summary>
         private void Connect()
         {
+            udpConnection?.Close();
             udpConnection = new UdpConnection();
             if (udpConnection.InitializeUdpConnection(IpAddress))
             {

@@ -54,9 +54,19 @@ namespace BatterySimulatorFirmwareUpgradeTool
             }
             catch (Exception)
             {
+                Close();
                 LogManager.Instance.AppendLogMessage("Connection failed!");
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Frees both ports; a listener polling the receive client ends quietly.
+        /// </summary>
+        public void Close()
+        {
+            UdpClient?.Close();
+            udpClient_Recv?.Close();
         }
 
         /// <summary>
@@ -96,7 +106,7 @@ namespace BatterySimulatorFirmwareUpgradeTool
                                 continue;
                             }
 
-                            else if(receivedText.Contains(temp.ToString()))
+                            else if(Array.IndexOf(receivedData, temp) >= 0)
                             {
 
                             }
@@ -142,6 +152,9 @@ namespace BatterySimulatorFirmwareUpgradeTool
 
                     }
                 }
+            }
+            catch (ObjectDisposedException)
+            {
             }
             catch (Exception ex)
             {
