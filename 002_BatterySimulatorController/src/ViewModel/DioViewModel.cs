@@ -107,9 +107,7 @@ namespace BatterySimulatorController.ViewModel
                     OnPropertyChanged(nameof(DioDirection4));
 
                     dioDirections[3] = value;
-                    // This setter dereferences the handler without a null check, unlike the other
-                    // seven direction setters.
-                    _communicationHandler.Frames.SetDIO_1_8(dioValues.ToArray(), dioDirections.ToArray());
+                    _communicationHandler?.Frames.SetDIO_1_8(dioValues.ToArray(), dioDirections.ToArray());
                 }
             }
         }

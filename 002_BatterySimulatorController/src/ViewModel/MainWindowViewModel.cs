@@ -60,6 +60,7 @@ namespace BatterySimulatorController.ViewModel
                 StatusLine = new StatusLine();
 
                 //==========================================================
+                _communicationHandler?.CloseSocket();
                 _communicationHandler = new CommunicationHandler();
                 // The handler has to exist before this call and before the child view models below
                 // receive it.
@@ -79,6 +80,9 @@ namespace BatterySimulatorController.ViewModel
                 //==========================================================
                 if (CanDeviceObservableCollection != null)
                     SelectedCanDeviceToConnect = CanDeviceObservableCollection[0];
+                // The child view models above raise no change of their own, so every binding is
+                // told to read them again.
+                OnPropertyChanged(string.Empty);
             }
             catch (Exception e)
             {
@@ -132,8 +136,8 @@ namespace BatterySimulatorController.ViewModel
         }
 
         /// <summary>
-        /// Removes the selected entry, marks the connection as gone and disposes the logger. A
-        /// non-null SelectedBatterySimulatorDevice is required.
+        /// Removes the selected entry, stops polling, closes the connection, marks it as gone and
+        /// disposes the logger. A non-null SelectedBatterySimulatorDevice is required.
         /// </summary>
         private void RemoveDevice()
         {
@@ -151,6 +155,8 @@ namespace BatterySimulatorController.ViewModel
                     }
                 }
 
+                cts?.Cancel();
+                _communicationHandler.CloseSocket();
                 IsSuccessfulConnection = false;
                 // SaveData also stops logging once IsSuccessfulConnection is false, so nothing is
                 // written after this point through that path.
@@ -616,6 +622,7 @@ namespace BatterySimulatorController.ViewModel
         /// </summary>
         private async void QueryConfigurationSettings()
         {
+            configurationHandler?.CloseSocket();
             configurationHandler = new ConfigurationHandler();
 
             // The connection result is stored in the same flag that the device list and logging
@@ -1031,6 +1038,8 @@ namespace BatterySimulatorController.ViewModel
         {
             try
             {
+                // Stops the polling loop of an earlier connection.
+                cts?.Cancel();
                 IsEnabledMainWindow = false;
 
                 Application.Current?.Dispatcher.Invoke(() => { StatusLine.Write("Connecting...", BackgroundColor.Gray, MessageIcon.Debug); });
@@ -1060,9 +1069,8 @@ namespace BatterySimulatorController.ViewModel
                     // from Cancel on cts.
                     cts = new CancellationTokenSource();
                     token = cts.Token;
-                    // This is not awaited, and StartQuery is async void. It keeps running until
-                    // the token is cancelled, and an exception it rethrows goes to the captured
-                    // context.
+                    // This is not awaited. It keeps running until this token is cancelled, and an
+                    // exception it rethrows ends in its Task.
                     StartQuery();
                 }
                 else
@@ -1082,8 +1090,9 @@ namespace BatterySimulatorController.ViewModel
         /// digital I/O and analog inputs, always in this order. Each getter is given the token so
         /// it can stop waiting when cancelled.
         /// </summary>
-        private async void StartQuery()
+        private async Task StartQuery()
         {
+            CancellationToken token = this.token;
             try
             {
                 while (!token.IsCancellationRequested)
@@ -1125,7 +1134,7 @@ namespace BatterySimulatorController.ViewModel
                 // The status line is written through the dispatcher because this message can
                 // arrive on a non-UI thread.
                 Application.Current?.Dispatcher.Invoke(() => { StatusLine.Write("UDP connection lost. Please re-add the device..", BackgroundColor.Red, MessageIcon.Error); });
-                RemoveDevice();
+                Application.Current?.Dispatcher.Invoke(RemoveDevice);
             }
         }
     }

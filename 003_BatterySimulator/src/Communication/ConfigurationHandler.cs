@@ -31,6 +31,11 @@ namespace BatterySimulator.Communication
             }
         }
 
+        public void CloseSocket()
+        {
+            ethernetCommunicator.CloseSocket();
+        }
+
         /// <summary>
         /// Frame 1: mode flag, box id, command interval, reporting interval (one byte each), then
         /// the baud rate in host byte order. Convert.ToByte throws for values above 255.
