@@ -178,8 +178,11 @@ namespace BatterySimulator.Tests
             Frames frames = communicationHandler.Frames;
             frames.SetCellEnable(3, true);
             frames.SetpointVoltage(3, 2.5f);
+            // A one-byte command after a longer one carries zeros, not the longer one's bytes.
+            frames.SetDeviceStatus(true);
 
             Assert.Equal(new[] { 0f, 0f, 2.5f, 0f }, frames.GetVoltageCell_1_4(token), (a, b) => Math.Abs(a - b) < 0.0005f);
+            Assert.Equal(new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 }, box.LastFrame(0x080));
         }
 
         [Fact]
@@ -195,12 +198,14 @@ namespace BatterySimulator.Tests
             frames.SetDeviceStatus(true);
             frames.SetConfiguration(true, false, false, true, false, true);
             frames.SetVoltageCell_1_4(1.2345f, 2);
+            frames.SetVoltageCell_5_8(4.2f, 1);
             // A query answered means every command written before it has been handled.
             frames.GetDioStates(token);
 
             Assert.Equal(new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 }, box.LastFrame(0x080));
             Assert.Equal(new byte[] { 0x01, 0x02, 0x01, 0, 0, 0, 0, 0 }, box.LastFrame(0x400));
             Assert.Equal(new byte[] { 0, 0x39, 0x30, 0, 0, 0, 0, 0 }, box.LastFrame(0x0A0));
+            Assert.Equal(new byte[] { 0x10, 0xA4, 0, 0, 0, 0, 0, 0 }, box.LastFrame(0x0B0));
         }
 
         [Fact]

@@ -57,11 +57,11 @@ namespace BatterySimulator.Communication
                 float resolution = 0.0001f; // 0.1mV
                 float dacValue = voltage / resolution;
                 byte[] byteArray = new byte[8];
-                // Convert.ToInt16 rounds to the nearest integer, with ties going to even. It
-                // throws OverflowException for any voltage above about 3.2767 V or below -3.2768
-                // V. BitConverter gives host byte order, which is little-endian on the usual .NET
+                // Convert.ToUInt16 rounds to the nearest integer, with ties going to even. It
+                // throws OverflowException for any voltage above 6.5535 V or below 0 V.
+                // BitConverter gives host byte order, which is little-endian on the usual .NET
                 // targets.
-                byte[] voltageByte = BitConverter.GetBytes(Convert.ToInt16(dacValue));
+                byte[] voltageByte = BitConverter.GetBytes(Convert.ToUInt16(dacValue));
                 // cellNumber must be between 1 and 7, or the indexing throws
                 // IndexOutOfRangeException.
                 byteArray[cellNumber - 1] = voltageByte[0];
@@ -87,7 +87,7 @@ namespace BatterySimulator.Communication
                 float resolution = 0.0001f; // 0.1mV
                 float dacValue = voltage / resolution;
                 byte[] byteArray = new byte[8];
-                byte[] voltageByte = BitConverter.GetBytes(Convert.ToInt16(dacValue));
+                byte[] voltageByte = BitConverter.GetBytes(Convert.ToUInt16(dacValue));
                 byteArray[cellNumber - 1] = voltageByte[0];
                 byteArray[cellNumber] = voltageByte[1];
                 selectedCommunicator.SendCommand(arbitrationId, byteArray);
@@ -111,7 +111,7 @@ namespace BatterySimulator.Communication
                 float resolution = 0.0001f; // 0.1mV
                 float dacValue = voltage / resolution;
                 byte[] byteArray = new byte[8];
-                byte[] voltageByte = BitConverter.GetBytes(Convert.ToInt16(dacValue));
+                byte[] voltageByte = BitConverter.GetBytes(Convert.ToUInt16(dacValue));
                 byteArray[cellNumber - 1] = voltageByte[0];
                 byteArray[cellNumber] = voltageByte[1];
                 selectedCommunicator.SendCommand(arbitrationId, byteArray);
@@ -303,7 +303,7 @@ namespace BatterySimulator.Communication
 
         /// <summary>
         /// Sends a 3-byte frame: the zero-based channel, then the UInt16 voltage at 0.1 mV per
-        /// count. Unlike the 1-4 grouped setter, this path accepts up to 6.5535 V.
+        /// count. Like the grouped setters, this path accepts up to 6.5535 V.
         /// </summary>
         public void SetpointVoltage(int channel, float voltage)
         {

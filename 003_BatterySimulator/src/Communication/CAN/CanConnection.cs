@@ -218,22 +218,23 @@ namespace BatterySimulator.Communication.CAN
         {
             try
             {
-               
-                transmittedCanMessage.TimeStamp = 0;
-                transmittedCanMessage.Identifier = arbitrationId;
-                transmittedCanMessage.FrameType = CanMsgFrameType.Data;
-                // The length is always 8, so a payload under 8 bytes sends leftover bytes from the
-                // previous frame, and more than 8 bytes goes past the data field.
-                transmittedCanMessage.DataLength = 8;
-                transmittedCanMessage.SelfReceptionRequest = false;
-
-
-                for (byte i = 0; i < canFramePayload.Length; i++)
+                lock (lockObject)
                 {
-                    transmittedCanMessage[i] = canFramePayload[i];
-                }
+                    transmittedCanMessage.TimeStamp = 0;
+                    transmittedCanMessage.Identifier = arbitrationId;
+                    transmittedCanMessage.FrameType = CanMsgFrameType.Data;
+                    // The length is always 8; a payload under 8 bytes is padded with zeros.
+                    transmittedCanMessage.DataLength = 8;
+                    transmittedCanMessage.SelfReceptionRequest = false;
 
-                mWriter?.SendMessage(transmittedCanMessage);
+
+                    for (byte i = 0; i < 8; i++)
+                    {
+                        transmittedCanMessage[i] = i < canFramePayload.Length ? canFramePayload[i] : (byte)0;
+                    }
+
+                    mWriter?.SendMessage(transmittedCanMessage);
+                }
                 // Blocks the calling thread for 100 ms after every command, which paces
                 // consecutive commands.
                 Thread.Sleep(100);
@@ -288,15 +289,19 @@ namespace BatterySimulator.Communication.CAN
         public async Task<byte[]> ReadMsgsViaReadMessage(CancellationToken cancellationToken)
         {
 
-            // Holds lockObject while spinning until a data frame is read, so SendQuery waits for
-            // the whole read.
+            // Holds lockObject while polling until a data frame is read or the token is cancelled,
+            // so SendQuery waits for the whole read.
             lock (lockObject)
             {
-                while (true)
+                while (!cancellationToken.IsCancellationRequested)
                 {
                     // Info, error and remote frames are skipped; the loop only leaves on a data
                     // frame.
-                    mReader.ReadMessage(ref canMessage);                  
+                    if (!mReader.ReadMessage(ref canMessage))
+                    {
+                        Thread.Sleep(1);
+                        continue;
+                    }
                     if (canMessage.FrameType == CanMsgFrameType.Data)
                     {
                         // The first 4 bytes hold the identifier in machine byte order
@@ -325,7 +330,7 @@ namespace BatterySimulator.Communication.CAN
                 
             }
 
-            // Never reached, since the loop only exits by returning.
+            // Reached only when the token is cancelled before a data frame is read.
             return null;
         }
 
@@ -490,6 +495,8 @@ namespace BatterySimulator.Communication.CAN
                 DisposeVciObject(mWriter);
                 DisposeVciObject(mCanChn);
                 DisposeVciObject(mCanCtl);
+                DisposeVciObject(mCanSched);
+                DisposeVciObject(mRxEvent);
                 DisposeVciObject(mDevice);
 
             }

@@ -52,11 +52,11 @@ namespace BatterySimulator.Communication.Ethernet
         {
             // A true result only means the datagram was handed to the local stack. UDP gives no
             // acknowledgement that anything is listening.
+            // The address is parsed before the client is made and outside the try block, so a
+            // malformed address throws instead of returning false, and leaves nothing open.
+            IPEndPoint serverEndpoint = new(IPAddress.Parse(ipAddress), port);
             UdpClient client = new();
             string message = "Merhaba, UDP Server!";
-            // The address is parsed before the try block, so a malformed address throws instead of
-            // returning false.
-            IPEndPoint serverEndpoint = new(IPAddress.Parse(ipAddress), port);
 
             try
             {
@@ -90,14 +90,15 @@ namespace BatterySimulator.Communication.Ethernet
         /// </summary>
         internal static bool IsUdpClientReadyToListen(string ipAddress, int port)
         {
+            // UDP istemcisinin hangi IP ve port numarasını dinleyeceğini belirt
+            // Parsed before the port is bound, so a malformed address leaves nothing bound.
+            IPEndPoint remoteEp = new(IPAddress.Parse(ipAddress), 0);
+
             // Yerel IP ve port numarasında dinleme yapılacak bir UDP istemcisi oluştur
             UdpClient client = new(port);
 
             // Bağlantı zaman aşımını ayarla
             client.Client.ReceiveTimeout = 5000; // 5000 milisaniye
-
-            // UDP istemcisinin hangi IP ve port numarasını dinleyeceğini belirt
-            IPEndPoint remoteEp = new(IPAddress.Parse(ipAddress), 0);
 
             // Binds the local port, not the remote address. The constructor throws if the port is
             // already in use. A 5 s receive timeout surfaces as a SocketException and returns
