@@ -53,7 +53,7 @@ namespace BatterySimulator
             uint arbitrationIdNumber = 0;
             try
             {
-                arbitrationIdNumber = Convert.ToUInt32((message[1] << 8) | message[0]); // as uint
+                arbitrationIdNumber = Convert.ToUInt32((message[1] << 8) | message[0]);
                 return arbitrationIdNumber;
             }
             catch (Exception)
@@ -82,9 +82,9 @@ namespace BatterySimulator
             uint[] temperatures = new uint[3];
             try
             {
-                temperatures[0] = Convert.ToUInt32(message[5]); // as uint
-                temperatures[1] = Convert.ToUInt32(message[6]) ; // as uint
-                temperatures[2] = Convert.ToUInt32(message[7]); // as uint
+                temperatures[0] = Convert.ToUInt32(message[5]);
+                temperatures[1] = Convert.ToUInt32(message[6]);
+                temperatures[2] = Convert.ToUInt32(message[7]);
                 return temperatures;
             }
             catch (Exception)
@@ -102,15 +102,15 @@ namespace BatterySimulator
             float[] voltage = new float[4];
             try
             {
-                uint cell0_Utilizer =  Convert.ToUInt32((message[5] << 8) | message[4]);// as uint
-                uint cell1_Utilizer = Convert.ToUInt32((message[7] << 8) | message[6]);// as uint
-                uint cell2_Utilizer = Convert.ToUInt32((message[9] << 8) | message[8]);// as uint
-                uint cell3_Utilizer = Convert.ToUInt32((message[11] << 8) | message[10]);// as uint
-                float utilizerToRealValueMultiplier = 0.0001f;
-                voltage[0] = cell0_Utilizer * utilizerToRealValueMultiplier;
-                voltage[1] = cell1_Utilizer * utilizerToRealValueMultiplier;
-                voltage[2] = cell2_Utilizer * utilizerToRealValueMultiplier;
-                voltage[3] = cell3_Utilizer * utilizerToRealValueMultiplier;
+                uint cell0_Raw = Convert.ToUInt32((message[5] << 8) | message[4]);
+                uint cell1_Raw = Convert.ToUInt32((message[7] << 8) | message[6]);
+                uint cell2_Raw = Convert.ToUInt32((message[9] << 8) | message[8]);
+                uint cell3_Raw = Convert.ToUInt32((message[11] << 8) | message[10]);
+                float rawToRealValueMultiplier = 0.0001f;
+                voltage[0] = cell0_Raw * rawToRealValueMultiplier;
+                voltage[1] = cell1_Raw * rawToRealValueMultiplier;
+                voltage[2] = cell2_Raw * rawToRealValueMultiplier;
+                voltage[3] = cell3_Raw * rawToRealValueMultiplier;
 
                 return voltage;
             }
@@ -125,23 +125,23 @@ namespace BatterySimulator
         /// Raw values are offset-binary around 32768 with 0.1 per step: raw 33268 gives 50.0 and
         /// raw 32268 gives −50.0.
         /// </summary>
-        internal static float[] ParseCurrentsReedback(byte[] message)
+        internal static float[] ParseCurrentsReadback(byte[] message)
         {
             float[] current = new float[4];
             try
             {
                
 
-                int utilizerCurrent0 = (message[5] << 8) | message[4] ;
+                int rawCurrent0 = (message[5] << 8) | message[4] ;
                 // A raw value of zero, or a high byte of 0x7F or 0x80, is reported as 0 rather
                 // than scaled.
-                float cell0_Current = utilizerCurrent0 == 0 || message[5] == 0x7F || message[5] == 0x80 ? 0 : (utilizerCurrent0 - 32768) * 0.1f;
-                int utilizerCurrent1 = (message[7] << 8) | message[6];
-                float cell1_Current = utilizerCurrent1 == 0 || message[7] == 0x7F || message[7] == 0x80 ? 0 : (utilizerCurrent1 - 32768) * 0.1f;
-                int utilizerCurrent2 = (message[9] << 8) | message[8];
-                float cell2_Current = utilizerCurrent2 == 0 || message[9] == 0x7F || message[9] == 0x80 ? 0 : (utilizerCurrent2 - 32768) * 0.1f;
-                int utilizerCurrent3 = (message[11] << 8) | message[10];
-                float cell3_Current = utilizerCurrent3 == 0 || message[11] == 0x7F || message[11] == 0x80 ? 0 : (utilizerCurrent3 - 32768) * 0.1f;
+                float cell0_Current = rawCurrent0 == 0 || message[5] == 0x7F || message[5] == 0x80 ? 0 : (rawCurrent0 - 32768) * 0.1f;
+                int rawCurrent1 = (message[7] << 8) | message[6];
+                float cell1_Current = rawCurrent1 == 0 || message[7] == 0x7F || message[7] == 0x80 ? 0 : (rawCurrent1 - 32768) * 0.1f;
+                int rawCurrent2 = (message[9] << 8) | message[8];
+                float cell2_Current = rawCurrent2 == 0 || message[9] == 0x7F || message[9] == 0x80 ? 0 : (rawCurrent2 - 32768) * 0.1f;
+                int rawCurrent3 = (message[11] << 8) | message[10];
+                float cell3_Current = rawCurrent3 == 0 || message[11] == 0x7F || message[11] == 0x80 ? 0 : (rawCurrent3 - 32768) * 0.1f;
                 current[0] = cell0_Current;
                 current[1] = cell1_Current;
                 current[2] = cell2_Current;
@@ -162,7 +162,7 @@ namespace BatterySimulator
         {
             try
             {
-                bool[] dioReceivedMessage = ExtensionMethod.ConvertByteToBoolArray(message[4]); ;
+                bool[] dioReceivedMessage = ExtensionMethod.ConvertByteToBoolArray(message[4]);
                 return dioReceivedMessage.Reverse().ToArray();
             }
             catch (Exception)

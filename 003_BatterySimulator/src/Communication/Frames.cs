@@ -640,7 +640,7 @@ namespace BatterySimulator.Communication
 
                     if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellCurrentsReadback_1_4))
                     {
-                        currentReadbackList = MessageParser.ParseCurrentsReedback(calibrationDataBytes);
+                        currentReadbackList = MessageParser.ParseCurrentsReadback(calibrationDataBytes);
                         break;
                     }
                 }
@@ -681,7 +681,7 @@ namespace BatterySimulator.Communication
 
                     if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellCurrentsReadback_5_8))
                     {
-                        currentReadbackList = MessageParser.ParseCurrentsReedback(calibrationDataBytes);
+                        currentReadbackList = MessageParser.ParseCurrentsReadback(calibrationDataBytes);
                         break;
                     }
                 }
@@ -722,7 +722,7 @@ namespace BatterySimulator.Communication
 
                     if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellCurrentsReadback_9_12))
                     {
-                        currentReadbackList = MessageParser.ParseCurrentsReedback(calibrationDataBytes);
+                        currentReadbackList = MessageParser.ParseCurrentsReadback(calibrationDataBytes);
                         break;
                     }
                 }
