@@ -382,9 +382,9 @@ namespace BatterySimulator.Communication
                 Task<byte[]> receiveTask = selectedCommunicator.ReceiveData();
                 if (receiveTask.Wait(5000))
                 {
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    MessageParser.ParseFanStatusMessage(calibrationDataBytes);
-                    MessageParser.ParseTemperatureSensorStatusMessage(calibrationDataBytes);
+                    byte[] receivedMessage = receiveTask.Result;
+                    MessageParser.ParseFanStatusMessage(receivedMessage);
+                    MessageParser.ParseTemperatureSensorStatusMessage(receivedMessage);
                 }
             }
             catch (Exception ex)
@@ -422,15 +422,15 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
                     // The reply is matched against the bare enum ID without BoxId added. The
                     // query, by contrast, adds BoxId.
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.DeviceStatus))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.DeviceStatus))
                     {
-                        fanStatus = MessageParser.ParseFanStatusMessage(calibrationDataBytes);
+                        fanStatus = MessageParser.ParseFanStatusMessage(receivedMessage);
                         break;
                     }
                 }
@@ -466,13 +466,13 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.DeviceStatus))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.DeviceStatus))
                     {
-                        temperatureSensorStatus = MessageParser.ParseTemperatureSensorStatusMessage(calibrationDataBytes);
+                        temperatureSensorStatus = MessageParser.ParseTemperatureSensorStatusMessage(receivedMessage);
                         break;
                     }
                 }
@@ -508,15 +508,15 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
                     // Only a frame whose parsed ID equals the bare readback ID is accepted. Any
                     // other frame is dropped and the loop reads again.
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellVoltagesReadback_1_4))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellVoltagesReadback_1_4))
                     {
-                        voltageCellList = MessageParser.ParseVoltagesReadback(calibrationDataBytes);
+                        voltageCellList = MessageParser.ParseVoltagesReadback(receivedMessage);
                         break;
                     }
                 }
@@ -551,13 +551,13 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellVoltagesReadback_5_8))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellVoltagesReadback_5_8))
                     {
-                        voltageCellList = MessageParser.ParseVoltagesReadback(calibrationDataBytes);
+                        voltageCellList = MessageParser.ParseVoltagesReadback(receivedMessage);
                         break;
                     }
                 }
@@ -592,13 +592,13 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellVoltagesReadback_9_12))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellVoltagesReadback_9_12))
                     {
-                        voltageCellList = MessageParser.ParseVoltagesReadback(calibrationDataBytes);
+                        voltageCellList = MessageParser.ParseVoltagesReadback(receivedMessage);
                         break;
                     }
                 }
@@ -634,13 +634,13 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellCurrentsReadback_1_4))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellCurrentsReadback_1_4))
                     {
-                        currentReadbackList = MessageParser.ParseCurrentsReadback(calibrationDataBytes);
+                        currentReadbackList = MessageParser.ParseCurrentsReadback(receivedMessage);
                         break;
                     }
                 }
@@ -675,13 +675,13 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellCurrentsReadback_5_8))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellCurrentsReadback_5_8))
                     {
-                        currentReadbackList = MessageParser.ParseCurrentsReadback(calibrationDataBytes);
+                        currentReadbackList = MessageParser.ParseCurrentsReadback(receivedMessage);
                         break;
                     }
                 }
@@ -716,13 +716,13 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellCurrentsReadback_9_12))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.CellCurrentsReadback_9_12))
                     {
-                        currentReadbackList = MessageParser.ParseCurrentsReadback(calibrationDataBytes);
+                        currentReadbackList = MessageParser.ParseCurrentsReadback(receivedMessage);
                         break;
                     }
                 }
@@ -757,13 +757,13 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.DIOStates_1_8))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.DIOStates_1_8))
                     {
-                        dioStates = MessageParser.ParseDIOStates(calibrationDataBytes);
+                        dioStates = MessageParser.ParseDIOStates(receivedMessage);
                         break;
                     }
                 }
@@ -799,13 +799,13 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.AIValues_1_4))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.AIValues_1_4))
                     {
-                        analogInputs = MessageParser.ParseVoltagesReadback(calibrationDataBytes);
+                        analogInputs = MessageParser.ParseVoltagesReadback(receivedMessage);
                         break;
                     }
                 }
@@ -838,13 +838,13 @@ namespace BatterySimulator.Communication
                     if (!receiveTask.Wait(5000))
                         break;
 
-                    byte[] calibrationDataBytes = receiveTask.Result;
-                    if (calibrationDataBytes.Length == 0)
+                    byte[] receivedMessage = receiveTask.Result;
+                    if (receivedMessage.Length == 0)
                         break;
 
-                    if (MessageParser.ParseArbitrationId(calibrationDataBytes, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.AIValues_5_8))
+                    if (MessageParser.ParseArbitrationId(receivedMessage, 0) == Convert.ToUInt32(MessageParser.ReceivedMessageArbitrationId.AIValues_5_8))
                     {
-                        analogInputs = MessageParser.ParseVoltagesReadback(calibrationDataBytes);
+                        analogInputs = MessageParser.ParseVoltagesReadback(receivedMessage);
                         break;
                     }
                 }
