@@ -188,9 +188,9 @@ namespace BatterySimulator.Communication
                 bool[] calibrationMode = [isCalibrationMode, false, false, false, false, false, false, false];
                 // BitArray.CopyTo places element 0 in the least significant bit. For example, DIO
                 // and AO both enabled gives byte 0 = 0x03.
-                BitArray arrayBitHilSetConfig = new BitArray(hilSetConfig.ToArray());
-                BitArray arrayBitHilBcastConfig = new BitArray(hilBcastConfig.ToArray());
-                BitArray arrayBitCalibrationMode = new BitArray(calibrationMode.ToArray());
+                BitArray arrayBitHilSetConfig = new BitArray(hilSetConfig);
+                BitArray arrayBitHilBcastConfig = new BitArray(hilBcastConfig);
+                BitArray arrayBitCalibrationMode = new BitArray(calibrationMode);
 
                 // The three CopyTo calls write byte offsets 0, 1 and 2. Each one only touches its
                 // own byte because every BitArray holds eight bits.

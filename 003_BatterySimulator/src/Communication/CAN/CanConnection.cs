@@ -372,8 +372,7 @@ namespace BatterySimulator.Communication.CAN
                 while (!cancellationToken.IsCancellationRequested)
                 {
                     ICanMessage receivedCanMessage = CanMessageQueue.TryDequeueCpuFriendly();
-                    var x = await PrintMessage(receivedCanMessage);
-                    return x;
+                    return await PrintMessage(receivedCanMessage);
                 }
 
                 return null;
@@ -409,7 +408,6 @@ namespace BatterySimulator.Communication.CAN
                         {
 
                             Console.Write(("\nTime: {0,10}  ID: {1,3:X}  DLC: {2,1}  Data:"), receivedCanMessage.TimeStamp, receivedCanMessage.Identifier, receivedCanMessage.DataLength);
-                            uint newId = receivedCanMessage.Identifier;
                             byte[] arbId = BitConverter.GetBytes(receivedCanMessage.Identifier);
 
 
