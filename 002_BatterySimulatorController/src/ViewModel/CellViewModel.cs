@@ -137,7 +137,7 @@ namespace BatterySimulatorController.ViewModel
                 return;
             }
             // The whole-number value is widened to float because the frame method takes a float.
-            _communicationHandler.Frames.SetpointSinkCurrent(CellNumber, (float)SetSinkCurrent);
+            _communicationHandler.Frames.SetpointSinkCurrent(CellNumber, SetSinkCurrent);
         }      
         private void SetCellSourceCurrent()
         {
@@ -146,7 +146,7 @@ namespace BatterySimulatorController.ViewModel
                 MessageBox.Show("SourceCurrent value can't be grater than 800", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            _communicationHandler.Frames.SetpointSourceCurrent(CellNumber, (float)SetSourceCurrent);
+            _communicationHandler.Frames.SetpointSourceCurrent(CellNumber, SetSourceCurrent);
         }
 
         private void ChangeCellStatus(bool status)
