@@ -89,7 +89,7 @@ namespace BatterySimulatorFirmwareUpgradeTool
                     // core while the line is quiet.
                     if (listener.Available > 0)
                     {
-                        byte temp = 0xED;
+                        byte skipMarker = 0xED;
                         // Receive overwrites remoteEP with the sender of each datagram.
                         byte[] receivedData = listener.Receive(ref remoteEP);
                         string receivedText = Encoding.ASCII.GetString(receivedData);
@@ -106,7 +106,7 @@ namespace BatterySimulatorFirmwareUpgradeTool
                                 continue;
                             }
 
-                            else if(Array.IndexOf(receivedData, temp) >= 0)
+                            else if(Array.IndexOf(receivedData, skipMarker) >= 0)
                             {
 
                             }
